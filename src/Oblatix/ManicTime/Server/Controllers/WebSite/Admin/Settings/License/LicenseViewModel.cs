@@ -1,0 +1,17 @@
+using System;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License;
+
+/// <summary>
+/// LicenseType is "trial" or "license". The name, key and expiry fields are filled only for
+/// "license".
+/// </summary>
+public class LicenseViewModel
+{
+    public string LicenseType { get; set; }
+    public string LicenseName { get; set; }
+    public string LicenseKey { get; set; }
+    public DateTime? FreeUpgradeExpirationDate { get; set; }
+    public int? Quantity { get; set; }
+    public string LicenseKeyHash { get; set; }
+}

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Server.Databases.MicrosoftSqlServer.Users;
+using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Users.Extensions;
+using Oblatix.ManicTime.Server.Utils;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Users;
+using System.Security.Cryptography;
+using Oblatix.ManicTime.Server.Login;
+using System.Linq;
+
+namespace Oblatix.ManicTime.Server.Users
+{
+	public partial class UserService : IUserService
+	{
+		public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
+		{
+			using var profiling = Profiler.Task("UserService.SetMailErrorAsync", null);
+
+			var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false);
+			// SingleOrDefault throws if the query matches more than one user, so user ids must be
+			// unique.
+			var user = users.SingleOrDefault();
+			if (user is null)
+				throw new ArgumentException($"User with id {userId}{" could not be found."}");
+			// Mail errors are only recorded for local accounts that are still locked, meaning
+			// invited but not yet unlocked.
+			if (user.UserType != "ManicTime")
+				throw new InvalidOperationException("Invalid user type");
+			if (string.IsNullOrEmpty(user.LockSecret))
+				throw new InvalidOperationException("Invalid user active status.");
+			user = user.SetMailError(mailError);
+
+			await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
+		}
+
+		public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken)
+		{
+			using var profiling = Profiler.Task("UserService.SetPrimaryTeamAsync", null);
+
+			var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), cancellationToken).ConfigureAwait(false);
+			var user = users.SingleOrDefault();
+			// A missing user yields null instead of an exception, unlike SetMailErrorAsync.
+			if (user is null)
+				return null;
+			user = user.SetPrimaryTeamId(primaryTeamId);
+			user = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
+			return user;
+		}
+
+		public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
+		{
+			using var profiling = Profiler.Task("UserService.UnlockUserAsync", null);
+
+			var u = (ManicTimeUser)user;
+			// All four values are required: the lock secret proves the invite, and the password,
+			// token and cookie secret become the new credentials.
+			if (string.IsNullOrEmpty(u.LockSecret) || string.IsNullOrEmpty(u.Password) || string.IsNullOrEmpty(u.Token) || string.IsNullOrEmpty(u.CookieSecret))
+				throw new ArgumentException("UnlockUser arguments are missing.");
+			var users =
+				await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(u.UserType, u.UserKey), CancellationToken.None).ConfigureAwait(false);
+			var oldUser = users.SingleOrDefault();
+			// The stored lock secret is decoded and compared with the supplied one; a user with no
+			// lock secret is already unlocked or never locked, so null is returned rather than an
+			// exception.
+			if (oldUser?.LockSecret is null || SecretHasher.Decodify(oldUser.LockSecret) != u.LockSecret)
+				return null;
+			var hashedPassword = _passwordHasher.HashPassword(u.Password);
+			// Token and cookie secret are stored codified, while the password is hashed and is
+			// never stored in plain form.
+			var token = SecretHasher.Codify(u.Token);
+			var cookieSecret = SecretHasher.Codify(u.CookieSecret);
+			var newUser = oldUser.Unlock(hashedPassword, token, cookieSecret);
+			return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
+		}
+
+		public async Task UpdateNamesFromActiveDirectory(IEnumerable<ServerUser> users, CancellationToken cancellationToken)
+		{
+			using var profiling = Profiler.Task("UserService.UpdateNamesFromActiveDirectory", null);
+
+			// Users are refreshed one at a time; a failure stops the remaining users from being
+			// updated.
+			foreach (var user in users)
+				await UpdateUserDetailsFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+		}
+	}
+}

@@ -1,0 +1,106 @@
+using Oblatix.ManicTime.Shared.Users;
+using Oblatix.ManicTime.Shared.Windows;
+using System.DirectoryServices.AccountManagement;
+using System.Runtime.Versioning;
+using System.Security.Principal;
+using ContextType = System.DirectoryServices.AccountManagement.ContextType;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public class WindowsUserFinder : IWindowsUserFinder
+{
+    [SupportedOSPlatform("windows")]
+    public WindowsUser Find(string username)
+    {
+        // Bare names get the machine's NetBIOS domain, so "alice" becomes "DOMAIN\alice". Names
+        // containing '\' or '@' pass unchanged.
+        var userWithDomain = username.Contains('\\') || username.Contains('@') ? username : SharedWindowsHelper.GetMachineNetBiosDomain() + "\\" + username;
+        var ntAccount = new NTAccount(userWithDomain);
+        try
+        {
+            return FindByIdentityReference(ntAccount.Translate(typeof(SecurityIdentifier)));
+        }
+        catch (SystemException)
+        {
+            return null;
+        }
+    }
+
+    [SupportedOSPlatform("windows")]
+    public WindowsUser FindBySecurityId(string securityIdentifier)
+    {
+        // A malformed SID string throws from the SecurityIdentifier constructor and is not caught
+        // here.
+        return FindByIdentityReference(new SecurityIdentifier(securityIdentifier));
+    }
+
+    [SupportedOSPlatform("windows")]
+    public Task<UserDetails> GetUserDetailsAsync(string securityIdentifier, CancellationToken cancellationToken)
+    {
+        // Task.Run moves the blocking directory queries off the calling thread.
+        return Task.Run(() =>
+        {
+            try
+            {
+                // Local machine accounts are tried before the domain. The first result with a name
+                // wins.
+                var order = new[] { ContextType.Machine, ContextType.Domain };
+                foreach (var contextType in order)
+                {
+                    // The directory query takes no token, so cancellation is checked before and
+                    // after it.
+                    cancellationToken.ThrowIfCancellationRequested();
+                    var value = GetUserDetails(securityIdentifier, contextType);
+                    cancellationToken.ThrowIfCancellationRequested();
+                    if (value?.Name != null)
+                    {
+                        return value;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Shared.Logging.ApplicationLog.WriteError(e);
+            }
+
+            return null;
+        }, cancellationToken);
+    }
+
+    [SupportedOSPlatform("windows")]
+    private UserDetails GetUserDetails(string securityIdentifier, ContextType contextType)
+    {
+        try
+        {
+            using var principalContext = new PrincipalContext(contextType);
+            var p = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
+            if (p != null)
+            {
+                var displayName = p.DisplayName ?? p.Name; //.DisplayName has FullName override so Name displays actual display name. DirectoryEntry.Properties["DisplayName"] seems to always be empty.
+                return new UserDetails(displayName, p.EmailAddress);
+            }
+        }
+        catch (Exception e)
+        {
+            Shared.Logging.ApplicationLog.WriteError(e);
+        }
+
+        return null;
+    }
+
+    [SupportedOSPlatform("windows")]
+    private WindowsUser FindByIdentityReference(IdentityReference identityReference)
+    {
+        try
+        {
+            // The SID is mapped back to an account name to fill Username. Unmapped SIDs return
+            // null.
+            var translatedIdentityReference = identityReference.Translate(typeof(NTAccount));
+            return new WindowsUser(identityReference.ToString(), translatedIdentityReference.Value, GetUserDetailsAsync);
+        }
+        catch (IdentityNotMappedException)
+        {
+            return null;
+        }
+    }
+}
