@@ -25,13 +25,13 @@ internal class InternalWebCatApiKeyProvider : IWebCatApiKeyProvider
     public async Task<string?> GetApiKeyAsync()
     {
         var license = _licenseStatusProvider.GetLicenseStatus();
-        if (license == null || license.Status.IsInvalid)
+        if (license == null || !license.Entitlement.IsEnabled)
         {
             return null;
         }
 
-        return license.Details.Kind == default ?
+        return license.Key.Kind == default ?
             await _documentVersionTokenProvider.GetVersionTokenAsync() :
-            Convert.ToBase64String(_hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(license.Details.Key)));
+            Convert.ToBase64String(_hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(license.Key.Suffix)));
     }
 }

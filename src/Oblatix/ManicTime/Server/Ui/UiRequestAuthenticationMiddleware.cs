@@ -4,6 +4,7 @@ using Oblatix.ManicTime.Shared.Ui;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Authorization.Policy;
 using Microsoft.AspNetCore.Routing;
+using System.Reflection;
 
 namespace Oblatix.ManicTime.Server.Ui
 {

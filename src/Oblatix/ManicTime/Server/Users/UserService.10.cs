@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Databases.MicrosoftSqlServer.Users;
 using Oblatix.ManicTime.Server.AppInsights;
-using Oblatix.ManicTime.Server.Users.Extensions;
-using Oblatix.ManicTime.Server.Utils;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using System.Security.Cryptography;
-using Oblatix.ManicTime.Server.Login;
 using System.Linq;
 
 namespace Oblatix.ManicTime.Server.Users
@@ -63,10 +59,10 @@ namespace Oblatix.ManicTime.Server.Users
 			var users =
 				await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(u.UserType, u.UserKey), CancellationToken.None).ConfigureAwait(false);
 			var oldUser = users.SingleOrDefault();
-			// The stored lock secret is decoded and compared with the supplied one; a user with no
+			// The supplied lock secret is hashed and compared with the stored hash; a user with no
 			// lock secret is already unlocked or never locked, so null is returned rather than an
 			// exception.
-			if (oldUser?.LockSecret is null || SecretHasher.Decodify(oldUser.LockSecret) != u.LockSecret)
+			if (oldUser?.LockSecret is null || oldUser.LockSecret != SecretHasher.Hash(u.LockSecret))
 				return null;
 			var hashedPassword = _passwordHasher.HashPassword(u.Password);
 			// Token and cookie secret are stored codified, while the password is hashed and is

@@ -1,11 +1,6 @@
-using Oblatix.AspNet.Core.Shared;
-using Oblatix.ManicTime.Server.AppUsers;
 using Oblatix.ManicTime.Server.Configuration;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Timelines;
-using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Administration.Workplace;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories;
@@ -13,7 +8,6 @@ using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.MT.Commons;
 using Microsoft.Extensions.Logging;
 
 namespace Oblatix.ManicTime.Server.Users

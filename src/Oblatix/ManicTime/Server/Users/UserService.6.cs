@@ -85,13 +85,14 @@ public partial class UserService : IUserService
 
   public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken)
   {
-    var license = this._licenseReader.ReadColor();
+    var license = this._licenseReader.GetLicenseStatus();
 
     var allUsers = await this._userDatabase.GetAsync(UserDatabaseQuery.All with {IncludeArchived = false},
       cancellationToken).ConfigureAwait(false);
     // With no license read, the limit falls back to 1, so only the first non-archived account
-    // counts as below it; archived accounts are excluded from the count.
-    return allUsers.Length < (license?.Limits.MaxUsers ?? 1);
+    // counts as below it; a license without a seat count has no limit. Archived accounts are
+    // excluded from the count.
+    return allUsers.Length < (license == null ? 1 : license.Entitlement.SeatCount ?? int.MaxValue);
   }
 
   public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)

@@ -1,26 +1,14 @@
-using Oblatix.ManicTime.Server.ActivityRecords.DomainSettings;
-using Oblatix.ManicTime.Server.ActivityRecords.Extensions;
-using Oblatix.ManicTime.Server.Admin.AuditLog;
-using Oblatix.ManicTime.Server.Auth.Tokens.Users;
-using Oblatix.ManicTime.Server.Files.Tenant;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Sql;
-using Oblatix.ManicTime.Server.Sql.Annotations;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Certificates;
-using Oblatix.ManicTime.Shared.Exceptions;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Reporting;
 using Oblatix.ManicTime.Shared.Settings;
-using Oblatix.ManicTime.Shared.TaggingService;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Validation;
 using Microsoft.Extensions.Logging;
 using System.Data;
 

@@ -35,7 +35,7 @@ namespace Oblatix.ManicTime.Server.Users
 					// Windows match, or none equal, the first account in the group is kept.
 					var activeUser = windowsUser is null
 						? users[0]
-						: users.SingleOrDefault(x => x.Username.Equals(windowsUser)) ?? users[0];
+						: users.SingleOrDefault(x => x.Username.Equals(windowsUser.Username)) ?? users[0];
 
 					int number = 0;
 					foreach (var user in users.Where(x => x != activeUser))
@@ -71,10 +71,10 @@ namespace Oblatix.ManicTime.Server.Users
 					.ConfigureAwait(false);
 				var serverUser = serverUsers.SingleOrDefault();
 
-				// The caller's secret is compared against the hash of the stored secret; an
+				// The hash of the caller's secret is compared against the stored hash; an
 				// unknown user, no stored secret or a mismatch returns null and saves nothing.
 				if (serverUser is null || serverUser.PasswordResetSecret is null ||
-					SecretHasher.CalculateResetSecretHash(serverUser.PasswordResetSecret) != manicTimeUser.PasswordResetSecret)
+					serverUser.PasswordResetSecret != SecretHasher.Hash(manicTimeUser.PasswordResetSecret))
 				{
 					return null;
 				}

@@ -10,7 +10,7 @@ public static class UserServiceExtensions
     /// </summary>
     public static async Task<IReadOnlySet<ServerUserOperation>> GetAllowedOperationsAsync(this IUserService userService, ServerUser user, int currentUserId, CancellationToken cancellationToken = default)
     {
-        var allowedOperations = await userService.GetAllowedOperationsAsync([user], currentUserId, cancellationToken).ConfigureAwait(false);
+        var allowedOperations = await userService.GetUsersAllowedOperationsAsync([user], currentUserId, cancellationToken).ConfigureAwait(false);
         return allowedOperations.Single().Value;
     }
 }

@@ -68,6 +68,28 @@ public class WindowsUserFinder : IWindowsUserFinder
     }
 
     [SupportedOSPlatform("windows")]
+    public Task<WinUser?> FindWinUserAsync(string url, CancellationToken cancellationToken)
+    {
+        // Binding to the directory blocks, so it runs off the calling thread. An entry that cannot
+        // be bound is no user.
+        return Task.Run(() =>
+        {
+            var entry = new System.DirectoryServices.DirectoryEntry(url);
+            try
+            {
+                string? Read(string name) => (string?)entry.Properties[name].Value;
+                var securityIdentifier = new SecurityIdentifier((byte[])entry.Properties["objectSid"].Value!, 0).ToString();
+                return new WinUser(Read("displayName"), Read("mail"), Read("department"), securityIdentifier, entry);
+            }
+            catch (System.Runtime.InteropServices.COMException)
+            {
+                entry.Dispose();
+                return null;
+            }
+        }, cancellationToken);
+    }
+
+    [SupportedOSPlatform("windows")]
     private UserDetails GetUserDetails(string securityIdentifier, ContextType contextType)
     {
         try

@@ -41,7 +41,7 @@ public class LicenseController : Controller
         if (license == null) { return null; }
 
         // A trial reports only its seat count. Name, key and expiry are left null.
-        if (license.Key.Kind == LicenseKeyKind.Trial)
+        if (license.Key.Kind == LicenseKind.NotActivated)
         {
             return new LicenseViewModel()
             {
@@ -62,7 +62,7 @@ public class LicenseController : Controller
             // 2030-05-01 gives 2030-05-01 00:00.
             result.FreeUpgradeExpirationDate = freeUpgradeExpirationDate?.ToDateTime(TimeOnly.MinValue);
             result.Quantity = license.Entitlement.SeatCount;
-            result.LicenseKeyHash = license.Entitlement.HolderName;
+            result.LicenseKeyHash = Licensing.LicenseKeyHashGenerator.GenerateHash(license.Key.Suffix);
             return result;
         }
     }

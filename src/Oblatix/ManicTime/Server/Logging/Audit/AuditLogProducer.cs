@@ -1,0 +1,5 @@
+namespace Oblatix.ManicTime.Server.Logging.Audit;
+
+public interface IAuditLogProducer;
+
+public class AuditLogProducer : IAuditLogProducer;

@@ -1,0 +1,25 @@
+using System.Text.Json;
+
+namespace Oblatix.ManicTime.Shared.Ui;
+
+public enum UiRequestAccess
+{
+    None,
+    SignedIn
+}
+
+/// <summary>
+/// Marks a UI request type; Access tells whether the request needs a signed-in user.
+/// </summary>
+[AttributeUsage(AttributeTargets.Class)]
+public class UiRequestAttribute(UiRequestAccess access = UiRequestAccess.SignedIn) : Attribute
+{
+    public UiRequestAccess Access { get; } = access;
+}
+
+public static class UiRequestJsonOptions
+{
+    public static readonly JsonSerializerOptions Default = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+
+    public static readonly JsonSerializerOptions DefaultNotIndented = new(JsonSerializerDefaults.Web);
+}

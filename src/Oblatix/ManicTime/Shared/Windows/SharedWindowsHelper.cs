@@ -1,0 +1,9 @@
+using System.Runtime.Versioning;
+
+namespace Oblatix.ManicTime.Shared.Windows;
+
+public static class SharedWindowsHelper
+{
+    [SupportedOSPlatform("windows")]
+    public static string GetMachineNetBiosDomain() => Environment.UserDomainName;
+}
