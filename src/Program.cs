@@ -58,7 +58,7 @@ public partial class Program
         // The sign-in is not the default for authenticating every request: [Authorize] and the UI
         // request middleware ask for it through the default policy.
         AppContext.SetSwitch("Microsoft.AspNetCore.Authentication.SuppressAutoDefaultScheme", true);
-        var builder = WebApplication.CreateBuilder(args);
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ApplicationName = typeof(Program).Assembly.GetName().Name });
         if (builder.Configuration["DataProtection:Key"] is { } key && builder.Configuration["DataProtection:Iv"] is { } iv)
         {
             XmlEncryptionHelper.SetKey(Base32Decoder.Decode(key));

@@ -15,9 +15,9 @@ public class WindowsUserFinder : IWindowsUserFinder
         // Bare names get the machine's NetBIOS domain, so "alice" becomes "DOMAIN\alice". Names
         // containing '\' or '@' pass unchanged.
         var userWithDomain = username.Contains('\\') || username.Contains('@') ? username : SharedWindowsHelper.GetMachineNetBiosDomain() + "\\" + username;
-        var ntAccount = new NTAccount(userWithDomain);
         try
         {
+            var ntAccount = new NTAccount(userWithDomain);
             return FindByIdentityReference(ntAccount.Translate(typeof(SecurityIdentifier)));
         }
         catch (SystemException)
