@@ -81,17 +81,16 @@ public sealed class TestContainer : IDisposable
     /// <summary>
     /// The rows are written to the stores' files before the container reads them.
     /// </summary>
-    public static async Task<TestContainer> CreateAsync(bool trial = true, Dictionary<string, object>? rows = null, params (string Key, string Value)[] settings)
+    public static async Task<TestContainer> CreateAsync(bool trial = true, Dictionary<string, object>? rows = null, string? dataDir = null)
     {
-        var dataDir = NewDataDir();
+        dataDir ??= NewDataDir();
         Directory.CreateDirectory(Path.Combine(dataDir, "db"));
         foreach (var (name, value) in rows ?? [])
         {
             File.WriteAllText(Path.Combine(dataDir, "db", name + ".json"), JsonConvert.SerializeObject(value));
         }
 
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(
-            settings.Select(s => new KeyValuePair<string, string?>(s.Key, s.Value)).Append(new("DataDir", dataDir))).Build();
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection([new("DataDir", dataDir)]).Build();
         var testContainer = new TestContainer(dataDir, Program.BuildContainer(configuration));
         if (trial)
         {
