@@ -35,11 +35,11 @@ public sealed class TestServer : IAsyncDisposable
     public string DataDir { get; }
     public HttpClient Client { get; }
 
-    public static async Task<TestServer> StartAsync(string? dataDir = null, string key = Key)
+    public static async Task<TestServer> StartAsync(string? dataDir = null, string key = Key, params string[] args)
     {
         dataDir ??= TestContainer.NewDataDir();
         var app = Program.Build(["--urls", "http://127.0.0.1:0", "--DataDir", dataDir, "--DataProtection:Key", key, "--DataProtection:Iv", Iv,
-            "--Admin:Username", AdminName, "--Admin:Password", AdminPassword, "--Logging:LogLevel:Default", "Warning"]);
+            "--Admin:Username", AdminName, "--Admin:Password", AdminPassword, "--Logging:LogLevel:Default", "Warning", .. args]);
         await Program.SeedFirstUserAsync(app.Services, app.Configuration);
         await app.StartAsync();
         return new TestServer(app, dataDir);
