@@ -166,9 +166,10 @@ public class ServerTests
     }
 
     [Fact]
-    public async Task Start_RegistersNoActiveDirectoryOffWindows()
+    public async Task Start_OffWindows_NoActiveDirectoryAndNoWindowsUsers()
     {
         await using var server = await TestServer.StartAsync();
         Assert.False(server.Get<ILifetimeScope>().IsRegistered<IActiveDirectoryApi>());
+        Assert.Null(server.Get<IWindowsUserFinder>().Find("ann"));
     }
 }
