@@ -25,12 +25,7 @@ public class ServerTests
         return JObject.Parse(await response.Content.ReadAsStringAsync());
     }
 
-    private static async Task SetAsync(TestServer server, string key, object value)
-    {
-        using var updater = await server.Get<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync(CancellationToken.None);
-        updater.Set(key, value);
-        await updater.CommitAsync(CancellationToken.None);
-    }
+    private static Task SetAsync(TestServer server, string key, object value) => TestContainer.SetAsync(server.Get<GlobalAppSettings>(), key, value);
 
     /// <summary>
     /// A signed-in user without a server role, made through the program's own user service.

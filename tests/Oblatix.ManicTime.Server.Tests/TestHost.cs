@@ -102,9 +102,11 @@ public sealed class TestContainer : IDisposable
 
     public T Get<T>() where T : notnull => Container.Resolve<T>();
 
-    public async Task SetAsync(string key, object? value)
+    public Task SetAsync(string key, object? value) => SetAsync(Get<GlobalAppSettings>(), key, value);
+
+    public static async Task SetAsync(GlobalAppSettings settings, string key, object? value)
     {
-        using var updater = await Get<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync(CancellationToken.None);
+        using var updater = await settings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
         updater.Set(key, value);
         await updater.CommitAsync(CancellationToken.None);
     }
