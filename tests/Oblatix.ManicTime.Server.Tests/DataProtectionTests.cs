@@ -9,15 +9,20 @@ public class DataProtectionTests
 {
     private static string[] KeyFiles(string dataDir) => Directory.GetFiles(Path.Combine(dataDir, "keys"), "key-*.xml");
 
+    /// <summary>
+    /// Protects "hello" on a server over the data folder, then stops it.
+    /// </summary>
+    private static async Task<string> ProtectOnAServerAsync(string dataDir)
+    {
+        await using var server = await TestServer.StartAsync(dataDir);
+        return server.Get<IDataProtectionProvider>().CreateProtector("test").Protect("hello");
+    }
+
     [Fact]
     public async Task KeysAreStoredEncryptedAndReadAfterARestart()
     {
         var dataDir = TestContainer.NewDataDir();
-        string protectedText;
-        await using (var server = await TestServer.StartAsync(dataDir))
-        {
-            protectedText = server.Get<IDataProtectionProvider>().CreateProtector("test").Protect("hello");
-        }
+        var protectedText = await ProtectOnAServerAsync(dataDir);
 
         var file = Assert.Single(KeyFiles(dataDir));
         Assert.DoesNotContain("<key", File.ReadAllText(file));
@@ -32,11 +37,7 @@ public class DataProtectionTests
     public async Task AnotherKeyDeletesTheUnreadableKeyFile()
     {
         var dataDir = TestContainer.NewDataDir();
-        string protectedText;
-        await using (var server = await TestServer.StartAsync(dataDir))
-        {
-            protectedText = server.Get<IDataProtectionProvider>().CreateProtector("test").Protect("hello");
-        }
+        var protectedText = await ProtectOnAServerAsync(dataDir);
 
         var oldFile = Assert.Single(KeyFiles(dataDir));
         await using (var server = await TestServer.StartAsync(dataDir, key: new string('a', 64)))
