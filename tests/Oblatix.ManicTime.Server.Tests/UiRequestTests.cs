@@ -1,6 +1,8 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Formatters;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
@@ -52,6 +54,20 @@ public class UiRequestTests
         Assert.True(await PostAsync(nameof(SignedInTestRequest)));
         Assert.False(await PostAsync(nameof(OpenTestRequest)));
         Assert.False(await PostAsync("UnknownRequest"));
+    }
+
+    [Fact]
+    public async Task JsonOutputFormatter_WritesIndentedCamelCaseJsonOnly()
+    {
+        var http = new DefaultHttpContext { Response = { Body = new MemoryStream() } };
+        OutputFormatterWriteContext Context(string? contentType) => new(http, (stream, encoding) => new StreamWriter(stream, encoding), typeof(object), new { UserName = "a" }) { ContentType = contentType };
+
+        Assert.False(UiRequestJsonOutputFormatter.Default.CanWriteResult(Context("text/plain")));
+        var context = Context(null);
+        Assert.True(UiRequestJsonOutputFormatter.Default.CanWriteResult(context));
+        await UiRequestJsonOutputFormatter.Default.WriteAsync(context);
+        Assert.Equal("{\n  \"userName\": \"a\"\n}", System.Text.Encoding.UTF8.GetString(((MemoryStream)http.Response.Body).ToArray()).ReplaceLineEndings("\n"));
+        Assert.Same(UiRequestJsonOptions.Default, UiRequestJsonOutputFormatter.Default.SerializerOptions);
     }
 
     [Fact]

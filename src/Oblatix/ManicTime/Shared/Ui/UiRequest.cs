@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 
 namespace Oblatix.ManicTime.Shared.Ui;
 
@@ -19,7 +20,7 @@ public class UiRequestAttribute(UiRequestAccess access = UiRequestAccess.SignedI
 
 public static class UiRequestJsonOptions
 {
-    public static readonly JsonSerializerOptions Default = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    public static readonly JsonSerializerOptions Default = new(JsonSerializerDefaults.Web) { WriteIndented = true, TypeInfoResolver = new DefaultJsonTypeInfoResolver() };
 
-    public static readonly JsonSerializerOptions DefaultNotIndented = new(JsonSerializerDefaults.Web);
+    public static readonly JsonSerializerOptions DefaultNotIndented = new(JsonSerializerDefaults.Web) { TypeInfoResolver = new DefaultJsonTypeInfoResolver() };
 }
