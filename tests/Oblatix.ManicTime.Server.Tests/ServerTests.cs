@@ -65,6 +65,24 @@ public class ServerTests
     }
 
     [Fact]
+    public async Task SignIn_AfterMixedCaseEmailChangeAndDeactivation()
+    {
+        await using var server = await TestServer.StartAsync();
+        await CreateMemberClientAsync(server);
+        var users = server.Get<IUserService>();
+        async Task<ServerUser> MemberAsync(string email) => (await users.GetAsync(new ManicTimeUser(email), CancellationToken.None))!;
+
+        await users.ChangeUserEmailAsync((await MemberAsync("member@example.com")).UserId, "Raj.Kumar@Corp.test", CancellationToken.None);
+        foreach (var name in new[] { "Raj.Kumar@Corp.test", "raj.kumar@corp.test", "RAJ.KUMAR@CORP.TEST" })
+        {
+            Assert.Equal(HttpStatusCode.NoContent, (await server.CreateClient(name, "Member-1").GetAsync("ui-api/license")).StatusCode);
+        }
+
+        await users.DeactivateUserAsync(await MemberAsync("raj.kumar@corp.test"), CancellationToken.None);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.CreateClient("Raj.Kumar@Corp.test", "Member-1").GetAsync("ui-api/license")).StatusCode);
+    }
+
+    [Fact]
     public async Task ScreenshotsSettings_SaveBranches_RoleAndOpenIdConnect()
     {
         await using var server = await TestServer.StartAsync();

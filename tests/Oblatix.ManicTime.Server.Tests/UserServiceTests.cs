@@ -89,10 +89,11 @@ public class UserServiceTests
         var active = await c.CreateActiveUserAsync("ann@example.com");
         var invited = await c.InviteAsync("bob@example.com");
 
-        await c.Users.ChangeUserEmailAsync(active.UserId, "ann@example.org", None);
+        await c.Users.ChangeUserEmailAsync(active.UserId, "Ann.Lee@Example.org", None);
         var changed = await ReadAsync(c, active.UserId);
-        Assert.Equal("ann@example.org", changed.Username);
+        Assert.Equal("Ann.Lee@Example.org", changed.Username);
         Assert.NotEqual(active.Token, changed.Token);
+        Assert.Equal(active.UserId, (await c.Users.GetAsync(new ManicTimeUser("ann.lee@EXAMPLE.org"), None))!.UserId);
         await Assert.ThrowsAsync<NotFoundException>(() => c.Users.ChangeUserEmailAsync(99, "x@example.com", None));
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => c.Users.SetMailErrorAsync(active.UserId, "bounced", None));
@@ -145,9 +146,18 @@ public class UserServiceTests
 
         await c.Users.Delete(users[2].UserId, None);
         Assert.True((await ReadAsync(c, users[2].UserId)).Deleted);
+        await c.Get<ServerRoleDatabase>().SetUserServerRolesAsync(users[3].UserId, [ServerRoleEnum.Admin], None);
         await c.Users.DeleteAsync(users[3].UserId, None);
         Assert.Empty(await c.Get<IUserDatabase>().GetAsync(UserDatabaseQuery.All.WithUserId(users[3].UserId) with { IncludeMarkedAsDeleted = true }, None));
         Assert.Equal(["b"], (await c.Get<ITimelineService>().GetTimelinesAsync(None)).Select(t => t.TimelineKey));
+
+        // The id of a removed user is not given again, not even after a restart.
+        var invited = await c.InviteAsync("e@example.com");
+        Assert.Equal(5, invited.UserId);
+        Assert.Empty(c.Get<ServerRoleDatabase>().GetUserServerRoles(invited.UserId));
+        await c.Users.DeleteAsync(invited.UserId, None);
+        using var restarted = await TestContainer.CreateAsync(dataDir: c.DataDir);
+        Assert.Equal(6, (await restarted.InviteAsync("f@example.com")).UserId);
     }
 
     [Fact]

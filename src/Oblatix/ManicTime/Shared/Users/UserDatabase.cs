@@ -26,7 +26,8 @@ public interface IUserDatabase
 public record WindowsUserNameDisplayName(int Id, string Username, string? DisplayName);
 
 /// <summary>
-/// All users but the ones marked as deleted, narrowed by ids or by type and key.
+/// All users but the ones marked as deleted, narrowed by ids or by type and key (the key
+/// matched ignoring case).
 /// </summary>
 public record UserDatabaseQuery
 {
@@ -46,7 +47,7 @@ public record UserDatabaseQuery
 
     public bool Matches(ServerUser user)
         => (IncludeArchived || !user.Archived) && (IncludeMarkedAsDeleted || !user.Deleted) && (UserIds == null || UserIds.Contains(user.UserId))
-           && (UserType == null || user.UserType == UserType) && (UserKey == null || user.UserKey == UserKey);
+           && (UserType == null || user.UserType == UserType) && (UserKey == null || string.Equals(user.UserKey, UserKey, StringComparison.OrdinalIgnoreCase));
 }
 
 public interface IWindowsUserFinder

@@ -12,7 +12,7 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime;
 
 /// <summary>
 /// The ManicTime sign-in: HTTP Basic with the user name and password of a stored ManicTime user
-/// that is not locked, deleted or archived.
+/// that is not locked, deleted, archived or deactivated.
 /// </summary>
 public class ManicTimeAuthenticationModule : Module
 {
@@ -53,7 +53,7 @@ public class ManicTimeAuthenticationModule : Module
             }
 
             var users = await userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", credentials[0].ToLowerInvariant()), Context.RequestAborted);
-            var user = users.SingleOrDefault(u => u.LockSecret == null && !u.Archived && u.Password != null);
+            var user = users.SingleOrDefault(u => u.LockSecret == null && !u.Archived && !u.Deactivated && u.Password != null);
             if (user == null || credentials.Length != 2 || !passwordHasher.VerifyPassword(user.Password!, credentials[1]))
             {
                 return AuthenticateResult.Fail("Invalid user name or password");

@@ -44,6 +44,9 @@ public class UserDatabase(IGlobalAppSettingsSnapshot snapshot, ITimelineService 
     private readonly JsonFileTable<ServerUser> _users = new(snapshot, "users");
     private readonly JsonFileTable<UserWorkTimeSettings> _workTimes = new(snapshot, "workTimeSettings");
 
+    // The highest id ever given, so that the id of a removed user is not given again.
+    private readonly JsonFileTable<int> _lastUserId = new(snapshot, "lastUserId");
+
     public Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken)
         => Task.FromResult(_users.Read().Where(query.Matches).ToArray());
 
@@ -55,7 +58,7 @@ public class UserDatabase(IGlobalAppSettingsSnapshot snapshot, ITimelineService 
     public Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken)
         => Task.FromResult(_users.Change(rows =>
         {
-            var saved = user.UserId == 0 ? user with { UserId = rows.Select(r => r.UserId).DefaultIfEmpty().Max() + 1 } : user;
+            var saved = user.UserId == 0 ? user with { UserId = NextUserId(rows) } : user;
             var index = rows.FindIndex(r => r.UserId == saved.UserId);
             if (index < 0)
             {
@@ -103,6 +106,15 @@ public class UserDatabase(IGlobalAppSettingsSnapshot snapshot, ITimelineService 
     }
 
     public Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken) => timelineService.DeleteByUserAsync(userId, cancellationToken);
+
+    private int NextUserId(List<ServerUser> rows)
+        => _lastUserId.Change(ids =>
+        {
+            var id = ids.Concat(rows.Select(r => r.UserId)).DefaultIfEmpty().Max() + 1;
+            ids.Clear();
+            ids.Add(id);
+            return id;
+        });
 
     private Task<ServerUser> ChangeAsync(int userId, Func<ServerUser, ServerUser> change)
         => Task.FromResult(_users.Change(rows =>
