@@ -156,6 +156,7 @@ public class ServerTests
         var file = JObject.Parse(text);
         Assert.Equal(server.App.Urls.First(), (string?)file["server"]!["url"]);
         Assert.Equal("forbid", (string?)file["_override"]);
+        Assert.Equal(HttpStatusCode.Forbidden, (await (await CreateMemberClientAsync(server)).PostAsync("ui-api/setup", null)).StatusCode);
     }
 
     [Fact]
@@ -171,6 +172,8 @@ public class ServerTests
         (await server.Client.PostAsJsonAsync("ui-api/license", new { licenseType = "trial" })).EnsureSuccessStatusCode();
         await server.Get<IUserService>().CreateUserAsync(new ManicTimeUser("invited@example.com", LockSecret: "lock"), CancellationToken.None);
         Assert.Equal(ClientValidStatus.Invalid, await CheckAsync("invited@example.com"));
+        var member = await CreateMemberClientAsync(server);
+        Assert.Equal(HttpStatusCode.Forbidden, (await member.GetAsync("ui-api/setup/checkUser?clientUsername=admin@example.com")).StatusCode);
 
         // Windows authentication checks the account against the domain, which only Windows has.
         await SetAsync(server, "authenticationType", "Windows");
