@@ -8,11 +8,20 @@ namespace Oblatix.ManicTime.Server.Tests;
 
 public class AppInsightsTests
 {
-    private sealed class Collector : ITelemetryProcessor
+    /// <summary>
+    /// Collects what reaches it, as the next processor or as the channel.
+    /// </summary>
+    private sealed class Collector : ITelemetryProcessor, ITelemetryChannel
     {
         public readonly List<ITelemetry> Items = [];
 
         public void Process(ITelemetry item) => Items.Add(item);
+
+        public bool? DeveloperMode { get; set; }
+        public string EndpointAddress { get; set; }
+        public void Send(ITelemetry item) => Items.Add(item);
+        public void Flush() { }
+        public void Dispose() { }
     }
 
     private static EventTelemetry Event(string category) => new("e") { Properties = { ["CategoryName"] = category } };
@@ -35,5 +44,24 @@ public class AppInsightsTests
 
         Assert.Equal([100, 100, null, 100, null], new ISupportSampling[] { error, warning, information, excluded, other }.Select(i => i.SamplingPercentage));
         Assert.Equal(5, next.Items.Count);
+    }
+
+    [Fact]
+    public async Task Start_SamplingKeepsEveryExcludedType()
+    {
+        await using var server = await TestServer.StartAsync(null, TestServer.Key, "--AppInsights:Sampling:Percentage", "0",
+            "--AppInsights:Sampling:ExcludedTypes:0", "Request", "--AppInsights:Sampling:ExcludedTypes:1", "Trace");
+        var configuration = server.Get<TelemetryConfiguration>();
+        var channel = new Collector();
+        configuration.TelemetryChannel = channel;
+
+        var request = new RequestTelemetry();
+        var trace = new TraceTelemetry("t");
+        foreach (var item in new ITelemetry[] { request, trace, Event("other") })
+        {
+            configuration.TelemetryProcessors[0].Process(item);
+        }
+
+        Assert.Equal([request, trace], channel.Items);
     }
 }

@@ -33,10 +33,10 @@ public static class AppInsightsConfigurationExtensions
                     settings.ExcludedMinSeverityLevel));
             }
 
-            // UseSampling takes excluded types as one comma-separated string.
+            // UseSampling takes excluded types as one semicolon-separated string.
             var excludedTypes = settings.ExcludedTypes == null
                 ? null
-                : string.Join(",", settings.ExcludedTypes);
+                : string.Join(";", settings.ExcludedTypes);
 
             builder
                 .UseSampling(settings.Percentage!.Value, excludedTypes: excludedTypes)
