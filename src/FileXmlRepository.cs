@@ -58,8 +58,9 @@ internal class FileXmlRepository : IXmlRepository
     }
 
     /// <summary>
-    /// A file that cannot be read or decrypted is logged and deleted, then skipped; with a changed
-    /// key or IV every stored key file is removed this way.
+    /// A file that cannot be decrypted is logged and deleted, then skipped; with a changed key or
+    /// IV every stored key file is removed this way. A file that cannot be read now (an I/O or
+    /// access error) is logged and skipped, and kept for the next read.
     /// </summary>
     private XElement? ReadXml(string fullName)
     {
@@ -71,7 +72,11 @@ internal class FileXmlRepository : IXmlRepository
         catch (Exception e)
         {
             _logger.LogError(e, "Error when reading file '{data}'", fullName);
-            File.Delete(fullName);
+            if (e is not IOException and not UnauthorizedAccessException)
+            {
+                File.Delete(fullName);
+            }
+
             result = null;
         }
 

@@ -51,6 +51,22 @@ public class DataProtectionTests
     }
 
     [Fact]
+    public async Task AKeyFileInUseIsSkippedAndKept()
+    {
+        var dataDir = TestContainer.NewDataDir();
+        await ProtectOnAServerAsync(dataDir);
+        using var c = await TestContainer.CreateAsync(dataDir: dataDir);
+        var repository = c.Get<FileXmlRepository>();
+
+        using (File.Open(Assert.Single(KeyFiles(dataDir)), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            Assert.Empty(repository.GetAllElements());
+        }
+
+        Assert.Single(repository.GetAllElements());
+    }
+
+    [Fact]
     public async Task StoreElement_AcceptsOnlyPlainFriendlyNames()
     {
         using var c = await TestContainer.CreateAsync();
