@@ -68,14 +68,14 @@ public partial class UserService(
     {
         // A null name binds to the domain of the current machine or process.
         using var domainContext = new PrincipalContext(ContextType.Domain, null);
-        var foundUser = UserPrincipal.FindByIdentity(domainContext, user.Username);
+        using var foundUser = UserPrincipal.FindByIdentity(domainContext, user.Username);
         // A user who is not found, or has no distinguished name, is left unchanged.
         if (foundUser?.DistinguishedName == null)
         {
             return;
         }
 
-        var directoryEntry = (DirectoryEntry)foundUser.GetUnderlyingObject();
+        using var directoryEntry = (DirectoryEntry)foundUser.GetUnderlyingObject();
         var newDisplayName = (string?)directoryEntry.Properties["displayName"].Value;
         var email = (string?)directoryEntry.Properties["mail"].Value;
         // Nothing is written when both the display name and the e-mail already match.

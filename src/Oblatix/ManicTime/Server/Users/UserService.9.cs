@@ -35,7 +35,7 @@ namespace Oblatix.ManicTime.Server.Users
 					// Windows match, or none equal, the first account in the group is kept.
 					var activeUser = windowsUser is null
 						? users[0]
-						: users.SingleOrDefault(x => x.Username.Equals(windowsUser.Username)) ?? users[0];
+						: users.FirstOrDefault(x => x.Username.Equals(windowsUser.Username)) ?? users[0];
 
 					int number = 0;
 					foreach (var user in users.Where(x => x != activeUser))

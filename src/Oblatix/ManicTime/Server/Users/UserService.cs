@@ -119,7 +119,7 @@ public partial class UserService : IUserService
     {
         foreach (var user in users)
         {
-            var winUser = await _windowsUserFinder.FindWinUserAsync(user.Url, cancellationToken);
+            using var winUser = await _windowsUserFinder.FindWinUserAsync(user.Url, cancellationToken);
             // Users not found in the directory are left unchanged.
             if (winUser is null)
             {
@@ -136,8 +136,6 @@ public partial class UserService : IUserService
                 ignoreProperties.Contains("PrimaryTeam") ? null : winUser.Department,
                 winUser.UserSourceSecurityIdentifier,
                 cancellationToken);
-            // Disposed only on the update path; a failed update skips this call.
-            winUser.Dispose();
         }
     }
 
@@ -163,7 +161,7 @@ public partial class UserService : IUserService
             // 2) at least one display name is valid
 
             // Check if we even should update when there is only a single user present
-            if (allDisplayNamesGroupedByDisplayName.Count <= 1)
+            if (windowsUsersPairs.Length <= 1)
             {
                 continue;
             }
