@@ -61,8 +61,8 @@ public partial class Program
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ApplicationName = typeof(Program).Assembly.GetName().Name });
         if (builder.Configuration["DataProtection:Key"] is { } key && builder.Configuration["DataProtection:Iv"] is { } iv)
         {
-            XmlEncryptionHelper.SetKey(Base32Decoder.Decode(key));
-            XmlEncryptionHelper.SetIv(Base32Decoder.Decode(iv));
+            XmlEncryptionHelper.SetKey(HexDecoder.Decode(key));
+            XmlEncryptionHelper.SetIv(HexDecoder.Decode(iv));
         }
 
         var container = BuildContainer(builder.Configuration);
@@ -176,7 +176,7 @@ public partial class Program
     };
 }
 
-internal static class Base32Decoder
+internal static class HexDecoder
 {
     private static readonly Dictionary<char, byte> HexDictionary =
         "0123456789ABCDEF".Select((c, i) => new { Char = c, Value = (byte)i })

@@ -77,10 +77,10 @@ public class DataProtectionTests
     }
 
     [Fact]
-    public void Base32Decoder_DecodesHex()
+    public void HexDecoder_DecodesHex()
     {
-        Assert.Equal([0xAB], Base32Decoder.Decode("ABC"));
-        Assert.Equal([0xAB, 0x01], Base32Decoder.Decode("ab01"));
-        Assert.Throws<ArgumentException>(() => Base32Decoder.Decode("zz"));
+        Assert.Equal([0xAB], HexDecoder.Decode("ABC"));
+        Assert.Equal([0xAB, 0x01], HexDecoder.Decode("ab01"));
+        Assert.Throws<ArgumentException>(() => HexDecoder.Decode("zz"));
     }
 }

@@ -26,12 +26,12 @@ public class ExtendedSamplingTelemetryProcessor : ITelemetryProcessor
     {
         // Only items that support sampling carry a percentage to override; others pass straight
         // through.
-        if (telemetry is ISupportSampling suppressed)
+        if (telemetry is ISupportSampling sampling)
         {
             if (IsExcludedSeverityLevel(telemetry) || IsExcludedCategory(telemetry))
             {
                 // Ensure Application Insights never drops/samples this telemetry item.
-                suppressed.SamplingPercentage = 100;
+                sampling.SamplingPercentage = 100;
             }
         }
 

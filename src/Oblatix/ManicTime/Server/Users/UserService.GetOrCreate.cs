@@ -15,10 +15,10 @@ public partial class UserService : IUserService
   public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource,
     CancellationToken cancellationToken)
   {
-    using var _1 = Profiler.Task(nameof(UserService) + "." + nameof(this.GetOrCreateUserAsync));
+    using var profiler = Profiler.Task(nameof(UserService) + "." + nameof(this.GetOrCreateUserAsync));
     // Serializes get-or-create per user type and key, so two concurrent sign-ins for the same
     // identity cannot both miss the lookup and insert duplicate accounts.
-    using var _2 = await this._getOrCreateUserLock
+    using var userLock = await this._getOrCreateUserLock
      .LockAsync(UserTypeAndKey.Format(userSource.UserType, userSource.UserKey), cancellationToken)
      .ConfigureAwait(false);
 
@@ -39,7 +39,7 @@ public partial class UserService : IUserService
         throw new UserNotFoundException();
       }
 
-      using var _3 = Profiler.Task(createUser);
+      using var createUserProfiler = Profiler.Task(createUser);
       var userDetails = await userSource.GetUserDetailsAsync(TimeSpan.FromSeconds(10), cancellationToken);
       serverUser = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username ?? "",
         userDetails?.Name ?? "", userDetails?.Email);
@@ -72,7 +72,7 @@ public partial class UserService : IUserService
   public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources,
     CancellationToken cancellationToken)
   {
-    using var _1 = Profiler.Task(nameof(UserService) + "." + nameof(this.GetOrCreateUsersAsync));
+    using var profiler = Profiler.Task(nameof(UserService) + "." + nameof(this.GetOrCreateUsersAsync));
     var serverUsers = new List<ServerUser>();
     foreach (var domainUser in userSources)
     {
@@ -97,7 +97,7 @@ public partial class UserService : IUserService
 
   public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
   {
-    using var _1 = Profiler.Task(nameof(UserService) + "." + nameof(this.LockUserAsync));
+    using var profiler = Profiler.Task(nameof(UserService) + "." + nameof(this.LockUserAsync));
     // The cast throws InvalidCastException for any other source type.
     var manicTimeUser = (ManicTimeUser) user;
     if (string.IsNullOrEmpty(manicTimeUser.LockSecret))

@@ -19,19 +19,19 @@ public partial class UserService : IUserService
         var globalSnapshot = _globalAppSettings.GetSnapshot();
         // The settings scope follows the snapshot: only OpenIdConnect with multitenancy enabled
         // uses the default updater, every other setup uses the global-scope updater.
-        using var globalAppSettings = globalSnapshot.AuthenticationType() == "OpenIdConnect" && globalSnapshot.MultitenancyEnabled()
+        using var updater = globalSnapshot.AuthenticationType() == "OpenIdConnect" && globalSnapshot.MultitenancyEnabled()
             ? await _globalAppSettings.GetUpdaterAsync(CancellationToken.None)
             : await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
 
-        var customWorkTimes = globalAppSettings.GetWorkTimeCustomWorkTime();
+        var customWorkTimes = updater.GetWorkTimeCustomWorkTime();
         var customWorkTimesForUser = customWorkTimes.Where(x => x.UserId == userId).ToArray();
         // Committing happens only when this user had entries, so a user without custom work time
         // leaves settings untouched.
         if (customWorkTimesForUser.Any())
         {
             customWorkTimes.RemoveRange(customWorkTimesForUser);
-            globalAppSettings.SetWorkTimeCustomWorkTime(customWorkTimes);
-            await globalAppSettings.CommitAsync(cancellationToken).ConfigureAwait(false);
+            updater.SetWorkTimeCustomWorkTime(customWorkTimes);
+            await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
         }
     }
 

@@ -42,11 +42,11 @@ public partial class UserService : IUserService
 
             // All annual leave records are loaded and then filtered to this user in memory.
             var allAnnualLeavesForUser = (await _annualLeaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false)).Where(x => x.UserId == user.UserId).ToArray();
-            foreach (var allAnnualLeave in allAnnualLeavesForUser)
+            foreach (var annualLeave in allAnnualLeavesForUser)
             {
                 // Each delete is passed CancellationToken.None, so cancelling the caller's token
                 // does not stop this loop.
-                await _annualLeaveDatabase.DeleteAsync(allAnnualLeave.Id, CancellationToken.None).ConfigureAwait(false);
+                await _annualLeaveDatabase.DeleteAsync(annualLeave.Id, CancellationToken.None).ConfigureAwait(false);
             }
 
             // In multi-tenant mode this clears tenant-wide data (every leave type, every tag

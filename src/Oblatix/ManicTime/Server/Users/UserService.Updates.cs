@@ -51,24 +51,24 @@ namespace Oblatix.ManicTime.Server.Users
 		{
 			using var profiling = Profiler.Task("UserService.UnlockUserAsync", null);
 
-			var u = (ManicTimeUser)user;
+			var manicTimeUser = (ManicTimeUser)user;
 			// All four values are required: the lock secret proves the invite, and the password,
 			// token and cookie secret become the new credentials.
-			if (string.IsNullOrEmpty(u.LockSecret) || string.IsNullOrEmpty(u.Password) || string.IsNullOrEmpty(u.Token) || string.IsNullOrEmpty(u.CookieSecret))
+			if (string.IsNullOrEmpty(manicTimeUser.LockSecret) || string.IsNullOrEmpty(manicTimeUser.Password) || string.IsNullOrEmpty(manicTimeUser.Token) || string.IsNullOrEmpty(manicTimeUser.CookieSecret))
 				throw new ArgumentException("UnlockUser arguments are missing.");
 			var users =
-				await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(u.UserType, u.UserKey), CancellationToken.None).ConfigureAwait(false);
+				await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None).ConfigureAwait(false);
 			var oldUser = users.SingleOrDefault();
 			// The supplied lock secret is hashed and compared with the stored hash; a user with no
 			// lock secret is already unlocked or never locked, so null is returned rather than an
 			// exception.
-			if (oldUser?.LockSecret is null || oldUser.LockSecret != SecretHasher.Hash(u.LockSecret))
+			if (oldUser?.LockSecret is null || oldUser.LockSecret != SecretHasher.Hash(manicTimeUser.LockSecret))
 				return null;
-			var hashedPassword = _passwordHasher.HashPassword(u.Password);
+			var hashedPassword = _passwordHasher.HashPassword(manicTimeUser.Password);
 			// Token and cookie secret are stored codified, while the password is hashed and is
 			// never stored in plain form.
-			var token = SecretHasher.Codify(u.Token);
-			var cookieSecret = SecretHasher.Codify(u.CookieSecret);
+			var token = SecretHasher.Codify(manicTimeUser.Token);
+			var cookieSecret = SecretHasher.Codify(manicTimeUser.CookieSecret);
 			var newUser = oldUser.Unlock(hashedPassword, token, cookieSecret);
 			return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
 		}

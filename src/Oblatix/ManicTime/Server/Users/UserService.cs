@@ -145,13 +145,13 @@ public partial class UserService : IUserService
     [SupportedOSPlatform("windows")]
     public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
     {
-        var windowsUsersPairs = await _userDatabase.GetAllWindowsUserNamesDisplayNamesAsync(cancellationToken);
-        var allDisplayNamesGroupedByDisplayName = windowsUsersPairs.ToLookup(a => a.DisplayName);
-        foreach (var userPairs in windowsUsersPairs)
+        var windowsUsers = await _userDatabase.GetAllWindowsUserNamesDisplayNamesAsync(cancellationToken);
+        var allDisplayNamesGroupedByDisplayName = windowsUsers.ToLookup(a => a.DisplayName);
+        foreach (var windowsUser in windowsUsers)
         {
             // Only display names shared by more than one user are renamed. Empty or null names are
             // skipped because they are not meaningful duplicates.
-            if (userPairs.DisplayName is not { Length: > 0 } || allDisplayNamesGroupedByDisplayName[userPairs.DisplayName].Count() <= 1)
+            if (windowsUser.DisplayName is not { Length: > 0 } || allDisplayNamesGroupedByDisplayName[windowsUser.DisplayName].Count() <= 1)
             {
                 continue;
             }
@@ -161,13 +161,13 @@ public partial class UserService : IUserService
             // 2) at least one display name is valid
 
             // Check if we even should update when there is only a single user present
-            if (windowsUsersPairs.Length <= 1)
+            if (windowsUsers.Length <= 1)
             {
                 continue;
             }
 
             // Clean up strings
-            var cleanedUsername = _windowsUserFinder.CleanUsername(userPairs.Username);
+            var cleanedUsername = _windowsUserFinder.CleanUsername(windowsUser.Username);
             // If cleaning leaves an empty user name, the user keeps the shared display name.
             if (cleanedUsername is not { Length: > 0 })
             {
@@ -175,7 +175,7 @@ public partial class UserService : IUserService
             }
 
             // Update current user
-            await _userDatabase.TryUpdatingDisplayName(cleanedUsername, null, userPairs.Id, cancellationToken);
+            await _userDatabase.TryUpdatingDisplayName(cleanedUsername, null, windowsUser.Id, cancellationToken);
         }
     }
 

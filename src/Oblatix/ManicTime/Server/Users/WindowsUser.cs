@@ -47,12 +47,12 @@ namespace Oblatix.ManicTime.Server.Users
             {
                 // The linked source cancels on the caller's token or after the timeout, for
                 // example 30 seconds.
-                using var linkedToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-                linkedToken.CancelAfter(timeout);
+                using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                linkedTokenSource.CancelAfter(timeout);
                 if (_getUserDetailsBySidAsync != null)
                 {
                     var details =
-                        await _getUserDetailsBySidAsync(UserKey, linkedToken.Token);
+                        await _getUserDetailsBySidAsync(UserKey, linkedTokenSource.Token);
                     if (details != null)
                     {
                         return details;

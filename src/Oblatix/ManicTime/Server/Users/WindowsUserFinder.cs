@@ -95,11 +95,11 @@ public class WindowsUserFinder : IWindowsUserFinder
         try
         {
             using var principalContext = new PrincipalContext(contextType);
-            var p = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
-            if (p != null)
+            var userPrincipal = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
+            if (userPrincipal != null)
             {
-                var displayName = p.DisplayName ?? p.Name; //.DisplayName has FullName override so Name displays actual display name. DirectoryEntry.Properties["DisplayName"] seems to always be empty.
-                return new UserDetails(displayName, p.EmailAddress);
+                var displayName = userPrincipal.DisplayName ?? userPrincipal.Name; //.DisplayName has FullName override so Name displays actual display name. DirectoryEntry.Properties["DisplayName"] seems to always be empty.
+                return new UserDetails(displayName, userPrincipal.EmailAddress);
             }
         }
         catch (Exception e)

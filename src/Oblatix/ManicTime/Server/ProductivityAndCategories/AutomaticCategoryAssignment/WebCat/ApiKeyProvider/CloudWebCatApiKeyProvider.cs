@@ -32,14 +32,14 @@ public class CloudWebCatApiKeyProvider : IWebCatApiKeyProvider, IDisposable
         {
             if (_refreshApiKey)
             {
-                var apiKey = _apiKey;
+                var previousApiKey = _apiKey;
 
                 _apiKey = _appSettings.GetSnapshot(null, false)
                     .Get<string>("automaticCategoryAssignment.apiKey");
 
                 // Logs only when the value actually changes, so repeated settings changes that
                 // leave the key as it is stay silent.
-                if (_apiKey != apiKey)
+                if (_apiKey != previousApiKey)
                 {
                     _logger.LogInformation(_apiKey == "" ? "WebCat API key is not set" : "WebCat API key has been set");
                 }
@@ -60,7 +60,7 @@ public class CloudWebCatApiKeyProvider : IWebCatApiKeyProvider, IDisposable
         _appSettingsSubscription.Dispose();
     }
 
-    private void OnAppSettingsChanged(IGlobalAppSettingsSnapshot a)
+    private void OnAppSettingsChanged(IGlobalAppSettingsSnapshot snapshot)
     {
         lock (_syncRoot)
         {
