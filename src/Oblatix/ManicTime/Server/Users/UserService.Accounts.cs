@@ -29,13 +29,12 @@ namespace Oblatix.ManicTime.Server.Users
             // ManicTime users take the new e-mail as both username and user key; Windows users
             // keep their username and key and only the e-mail changes. Any other user type is
             // rejected.
-            var newUser = user.UserType switch
+            user = user.UserType switch
             {
                 "ManicTime" => user.Update(email, user.Name, email, null),
                 "Windows" => user.Update(user.Username, user.DisplayName, user.UserKey, email),
                 _ => throw new UserNotFoundException(),
             };
-            user= newUser;
             // Changing the e-mail replaces both secrets with hashes of freshly generated tokens,
             // so secrets issued before the change no longer match. Users without a password are
             // left as they are.
@@ -94,8 +93,7 @@ namespace Oblatix.ManicTime.Server.Users
             if (!await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false))
                 serverUser = serverUser.Archive();
 
-            var result = await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
-            return result;
+            return await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
         }
     }
 }

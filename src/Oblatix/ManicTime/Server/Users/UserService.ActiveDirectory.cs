@@ -5,7 +5,7 @@ using Oblatix.ManicTime.Shared.Users;
 namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
-    { //noinspection CognitiveComplexityMethodCheck
+    {
         private async Task UpdateNameFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
         {
             using var profile = Profiler.Task("UserService.UpdateNameFromActiveDirectory");

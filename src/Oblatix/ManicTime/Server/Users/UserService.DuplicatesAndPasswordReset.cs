@@ -46,7 +46,7 @@ namespace Oblatix.ManicTime.Server.Users
 						var newUsername = $"{user.Username}_old{(number == 0 ? "" : number.ToString())}";
 						await _userDatabase.SaveAsync(user.Update(newUsername, user.DisplayName, user.UserKey), cancellationToken)
 							.ConfigureAwait(false);
-						number = number + 1;
+						number++;
 						// Logs the name before renaming, since the user object here still holds
 						// it.
 						ApplicationLog.WriteInfo($"User with id {user.UserId} renamed from {user.Username} to {newUsername}.");

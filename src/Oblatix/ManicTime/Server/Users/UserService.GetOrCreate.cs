@@ -29,7 +29,6 @@ public partial class UserService : IUserService
     // what keeps that from happening through this path.
     var serverUser = serverUsers.SingleOrDefault();
 
-    const string createUser = "CreateUser";
     if (serverUser == null)
     {
       // Only an exact ManicTimeUser is refused creation; subclasses fall through and are created
@@ -39,7 +38,7 @@ public partial class UserService : IUserService
         throw new UserNotFoundException();
       }
 
-      using var createUserProfiler = Profiler.Task(createUser);
+      using var createUserProfiler = Profiler.Task("CreateUser");
       var userDetails = await userSource.GetUserDetailsAsync(TimeSpan.FromSeconds(10), cancellationToken);
       serverUser = ServerUser.CreateNew(userSource.UserType, userSource.UserKey, userSource.Username ?? "",
         userDetails?.Name ?? "", userDetails?.Email);
@@ -117,7 +116,6 @@ public partial class UserService : IUserService
 
     // Only the hash of the secret is stored.
     serverUser = serverUser.Lock(SecretHasher.Hash(manicTimeUser.LockSecret));
-    serverUser = await this._userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
-    return serverUser;
+    return await this._userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
   }
 }

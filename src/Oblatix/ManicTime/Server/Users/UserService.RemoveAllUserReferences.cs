@@ -85,7 +85,7 @@ public partial class UserService : IUserService
         await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
 
         // Remove settings
-        using (var updater = await _globalAppSettings.GetUpdaterAsync(new[] { new SettingsScope("User", user.UserId.ToString()) }, cancellationToken: cancellationToken).ConfigureAwait(false))
+        using (var updater = await _globalAppSettings.GetUpdaterAsync(SettingsScopes.User(user.UserId), cancellationToken: cancellationToken).ConfigureAwait(false))
         {
             foreach (var key in updater.GetAllRootKeys())
             {

@@ -21,7 +21,7 @@ namespace Oblatix.ManicTime.Server.Users
 			// unique.
 			var user = users.SingleOrDefault();
 			if (user is null)
-				throw new ArgumentException($"User with id {userId}{" could not be found."}");
+				throw new ArgumentException($"User with id {userId} could not be found.");
 			// Mail errors are only recorded for local accounts that are still locked, meaning
 			// invited but not yet unlocked.
 			if (user.UserType != "ManicTime")
@@ -43,8 +43,7 @@ namespace Oblatix.ManicTime.Server.Users
 			if (user is null)
 				return null;
 			user = user.SetPrimaryTeamId(primaryTeamId);
-			user = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-			return user;
+			return await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
 		}
 
 		public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)

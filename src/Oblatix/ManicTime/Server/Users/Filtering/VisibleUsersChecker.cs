@@ -29,8 +29,7 @@ namespace Oblatix.ManicTime.Server.Users.Filtering
 
         public async Task<ServerUser[]> GetAllUsersVisibleToCurrentUserAsync(CancellationToken cancellationToken = default)
         {
-            var users = await GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
-            return users;
+            return await GetUsersVisibleToCurrentUserAsync(null, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<ServerUser[]> GetUsersVisibleToCurrentUserAsync(int[] userIdsToCheck, CancellationToken cancellationToken = default)

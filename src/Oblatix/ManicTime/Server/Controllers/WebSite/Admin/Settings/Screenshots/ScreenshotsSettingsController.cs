@@ -37,21 +37,19 @@ public class ScreenshotsSettingsController : Controller
         var screenshotsSettings = settings.GetScreenshotsSettings();
         if (settings.AuthenticationType() == "OpenIdConnect")
         {
-                var settingsModel = new ScreenshotsSettingsViewModel
-                {
-                    Enabled = screenshotsSettings.Enabled
-                };
-                return settingsModel;
+            return new ScreenshotsSettingsViewModel
+            {
+                Enabled = screenshotsSettings.Enabled
+            };
         }
         else
         {
-            var settingsModel = new ScreenshotsSettingsViewModel
+            return new ScreenshotsSettingsViewModel
             {
                 Enabled = screenshotsSettings.Enabled,
                 KeepDays = screenshotsSettings.KeepDays,
                 Dir = screenshotsSettings.Dir,
             };
-            return settingsModel;
         }
     }
 

@@ -111,8 +111,7 @@ public class SetupController : Controller
         Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 
         var snapshot = _globalAppSettings.GetSnapshot();
-        var content = snapshot.GetDeploymentContent() ?? new DeploymentFileDto();
-        var deploymentContent = content;
+        var deploymentContent = snapshot.GetDeploymentContent() ?? new DeploymentFileDto();
 
         var deploymentServer = deploymentContent.Server ?? (deploymentContent.Server = new ClientSettingsServerDto());
 
@@ -137,8 +136,7 @@ public class SetupController : Controller
         try
         {
             using var context = new PrincipalContext(contextType, domain);
-            var validateCredentials = context.ValidateCredentials(userName, password);
-            return validateCredentials;
+            return context.ValidateCredentials(userName, password);
         }
         catch (Exception ex)
         {
