@@ -50,11 +50,11 @@ public class WindowsUserFinder : IWindowsUserFinder
                     // The directory query takes no token, so cancellation is checked before and
                     // after it.
                     cancellationToken.ThrowIfCancellationRequested();
-                    var value = GetUserDetails(securityIdentifier, contextType);
+                    var userDetails = GetUserDetails(securityIdentifier, contextType);
                     cancellationToken.ThrowIfCancellationRequested();
-                    if (value?.Name != null)
+                    if (userDetails?.Name != null)
                     {
-                        return value;
+                        return userDetails;
                     }
                 }
             }
